@@ -1,0 +1,8 @@
+namespace VoiceVoxLibrary
+{
+    public interface IVoiceVoxSpeakerStyle
+    {
+        int id { get; set; }
+        string name { get; set; }
+    }
+}

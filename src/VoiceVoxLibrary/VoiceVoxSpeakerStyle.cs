@@ -1,0 +1,8 @@
+namespace VoiceVoxLibrary
+{
+    public class VoiceVoxSpeakerStyle : IVoiceVoxSpeakerStyle
+    {
+        public int id { get; set; }
+        public string name { get; set; } = "";
+    }
+}
