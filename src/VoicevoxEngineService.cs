@@ -64,7 +64,7 @@ namespace VoiceVoxLibrary
             // Engine Manager 起動はここだけ
             await StartEngineManagerIfNeeded();
 
-            if (IsInstalled(Resources.VoiceVoxEngineManager_ProductCode))
+            if (IsInstalled(Resources.VoiceVoxEngineManager_ProductCode) && IsEngineManagerRunning())
             {
                 await SendCommandAsync("USE");
             }

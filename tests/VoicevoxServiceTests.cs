@@ -37,6 +37,22 @@ namespace VoiceVoxLibrary.Tests
         }
 
         [Fact]
+        public async Task PlayAsync_WhilePlaying_StopsTheEarlierAudio()
+        {
+            using var manager = new StandInManager();
+            using var service = new VoicevoxService();
+            int completions = 0;
+            var bothCompleted = new TaskCompletionSource();
+            service.PlaybackCompleted += () => { if (Interlocked.Increment(ref completions) == 2) bothCompleted.TrySetResult(); };
+
+            await service.PlayAsync("これは次の再生が始まると止められるはずの、とても長い長い文章です", 3);
+            await service.PlayAsync("テスト", 3);
+
+            // 前の音声 (約5秒) が止められていれば、両方の再生完了が短い音声の長さのうちに届きます。
+            await bothCompleted.Task.WaitAsync(TimeSpan.FromSeconds(3));
+        }
+
+        [Fact]
         public async Task PlayAsync_WithAStyleTheEngineLacks_ThrowsAndPlaysNothing()
         {
             using var manager = new StandInManager();

@@ -58,6 +58,7 @@ namespace VoiceVoxLibrary
             var ms = new MemoryStream(wav);
             var reader = new WaveFileReader(ms);
 
+            Stop();
             _output = new NAudio.Wave.WaveOutEvent();
             _output.Init(reader);
             _output.PlaybackStopped -= OnPlaybackStopped;
