@@ -250,7 +250,7 @@ namespace VoiceVoxLibrary
 
             return list?.Where(x => enabledUuids.Contains(x.speaker_uuid))
                         .Cast<IVoiceVoxSpeakerInfo>()
-                        .ToList() ?? new List<IVoiceVoxSpeakerInfo>(); ;
+                        .ToList() ?? new List<IVoiceVoxSpeakerInfo>();
         }
 
         /// <summary>VOICEVOX マネージャーがインストールされているかどうかを判定します。</summary>

@@ -59,7 +59,7 @@ namespace VoiceVoxLibrary
             var reader = new WaveFileReader(ms);
 
             Stop();
-            _output = new NAudio.Wave.WaveOutEvent();
+            _output = new WaveOutEvent();
             _output.Init(reader);
             _output.PlaybackStopped -= OnPlaybackStopped;
             _output.PlaybackStopped += OnPlaybackStopped;
